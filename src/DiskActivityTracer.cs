@@ -15,7 +15,8 @@ namespace DiskTrace
         static int _minFileIOSize = 0;
         static int _minDiskIOSize = 0;
 
-        static Dictionary<string, string> FileAndPath = new Dictionary<string, string>();
+        // Filled by the handlers of both sessions, which are pumped on two threads.
+        static IDictionary<string, string> FileAndPath = new System.Collections.Concurrent.ConcurrentDictionary<string, string>();
         static Dictionary<string,List<string>> IOWriteEvents = new Dictionary<string, List<string>>();
         static Dictionary<string,List<string>> IOReadEvents = new Dictionary<string, List<string>>();
         static HashSet<string> FileObjectsTrace = new HashSet<string>();      
@@ -502,12 +503,12 @@ namespace DiskTrace
                         kernelSession.Dispose();
                     }, null, timeout * 1000, Timeout.Infinite);
 
-                    // Process() blocks until the session is stopped, so the iosession loop runs
-                    // first and kernelSession is only pumped after the timer or Ctrl+C ends it;
-                    // name events from kernelSession are read from its buffers after the capture
-                    // window closes.
+                    // Process() blocks until the session is stopped, so kernelSession is pumped on
+                    // a task while iosession is pumped here; both return when the timer or Ctrl+C
+                    // ends the sessions.
+                    var nameTask = System.Threading.Tasks.Task.Run(() => kernelSession.Source.Process());
                     iosession.Source.Process();
-                    kernelSession.Source.Process();
+                    nameTask.Wait();
                     // Disposing here stops the timer from firing later against sessions that the
                     // using blocks are about to dispose.
                     timer.Dispose();

@@ -74,12 +74,13 @@ namespace Microsoft.Diagnostics.Tracing
 
         /// <summary>
         /// Raises the feed's events, in file order, that the session enabled, then waits until the
-        /// session is stopped; a session stopped already returns at once.
+        /// session is stopped. As with a real-time session, events reach only a source that is being
+        /// processed: one stopped already raises none and returns at once.
         /// </summary>
         public void Process()
         {
             string path = Environment.GetEnvironmentVariable("DISKTRACE_EVENTS");
-            if (!string.IsNullOrEmpty(path))
+            if (!string.IsNullOrEmpty(path) && !stopped.IsSet)
             {
                 foreach (string line in File.ReadLines(path))
                 {

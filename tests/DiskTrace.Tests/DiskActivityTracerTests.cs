@@ -145,7 +145,9 @@ namespace DiskTrace.Tests
         {
             using Process process = Start(Lines(
                 "FileIOQueryInfo 31 C:\\queried.bin",
-                "DiskIORead 31 4096 1"),
+                "FileIOFileRundown 32 C:\\rundown.bin",
+                "DiskIORead 31 4096 1",
+                "DiskIOWrite 32 8192 1"),
                 "-OutEventFilePath", Report, "-TraceTimeout", "600");
             string line;
             while ((line = process.StandardOutput.ReadLine()) != null && !line.StartsWith("Default timeout"))
@@ -163,6 +165,10 @@ namespace DiskTrace.Tests
                 "File name is C:\\queried.bin",
                 "Read events are ",
                 "DiskIORead FileKey=31 TransferSize=4096 DiskServiceTimeMSec=1",
+                "\n",
+                "File name is C:\\rundown.bin",
+                "Write events are ",
+                "DiskIOWrite FileKey=32 TransferSize=8192 DiskServiceTimeMSec=1",
                 "\n"), File.ReadAllText(Report));
         }
     }
