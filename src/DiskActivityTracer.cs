@@ -87,15 +87,15 @@ namespace DiskTrace
                     void OnCancelKeyPress(object sender, ConsoleCancelEventArgs args)
                     {
                         Console.WriteLine("Control+C is pressed");
-                        bool stopped = iosession.Stop(false);
-                        bool fileStopped = kernelSession.Stop(false);
+                        iosession.Stop(false);
+                        kernelSession.Stop(false);
                         iosession.Dispose();
                         kernelSession.Dispose();
                         args.Cancel = true;
-                    };
+                    }
                     Console.CancelKeyPress += OnCancelKeyPress;
-                    var iosuccess = iosession.EnableKernelProvider(KernelTraceEventParser.Keywords.DiskIO | KernelTraceEventParser.Keywords.DiskIOInit | KernelTraceEventParser.Keywords.FileIO | KernelTraceEventParser.Keywords.FileIOInit);
-                    var success = kernelSession.EnableKernelProvider(Microsoft.Diagnostics.Tracing.Parsers.KernelTraceEventParser.Keywords.DiskFileIO);
+                    iosession.EnableKernelProvider(KernelTraceEventParser.Keywords.DiskIO | KernelTraceEventParser.Keywords.DiskIOInit | KernelTraceEventParser.Keywords.FileIO | KernelTraceEventParser.Keywords.FileIOInit);
+                    kernelSession.EnableKernelProvider(Microsoft.Diagnostics.Tracing.Parsers.KernelTraceEventParser.Keywords.DiskFileIO);
 
                     // Handlers swallow every exception so that one bad event does not stop
                     // Process() and end the capture.
@@ -115,7 +115,7 @@ namespace DiskTrace
                                 // Records every key that has a kept read or write; the report
                                 // walks only this set, so a file whose events were all filtered
                                 // out never shows up.
-                                bool added = FileObjectsTrace.Add(fileObject);
+                                FileObjectsTrace.Add(fileObject);
                                 if (!IOReadEvents.ContainsKey(fileObject))
                                 {
                                     IOReadEvents.Add(fileObject, new List<string>() { carrierdata });
@@ -147,7 +147,7 @@ namespace DiskTrace
                             // the file I/O minimum, so the two thresholds can differ.
                             if (fileObject != "0" && (data.TransferSize >= _minDiskIOSize || data.DiskServiceTimeMSec >= _waittimeinMs))
                             {
-                                bool added = FileObjectsTrace.Add(fileObject);
+                                FileObjectsTrace.Add(fileObject);
                                 if (!IOWriteEvents.ContainsKey(fileObject))
                                 {
                                     IOWriteEvents.Add(fileObject, new List<string>() { carrierdata });
@@ -494,8 +494,8 @@ namespace DiskTrace
                         Console.WriteLine("Stopped to capture the disk activity trace events");
                         iosession.Source.StopProcessing();
                         kernelSession.Source.StopProcessing();
-                        bool stopped = iosession.Stop(false);
-                        bool fileStopped = kernelSession.Stop(false);
+                        iosession.Stop(false);
+                        kernelSession.Stop(false);
                         // The pause gives the processing thread time to leave Process() before the
                         // sessions are disposed under it.
                         Thread.Sleep(5000);
@@ -541,7 +541,7 @@ namespace DiskTrace
                     // A key with no entry in the name map gets an empty name and is skipped here.
                     if (!string.IsNullOrEmpty(filename))
                     {
-                        var str = lst.AppendLine("File name is " + filename);
+                        lst.AppendLine("File name is " + filename);
                         List<string> lstFile;
                         if (IOWriteEvents.ContainsKey(fileObject))
                         {
@@ -550,10 +550,10 @@ namespace DiskTrace
                             {
                                 if (lstFile.Count > 0)
                                 {
-                                    var str1 = lst.AppendLine("Write events are ");
+                                    lst.AppendLine("Write events are ");
                                     foreach (string carrierdata in lstFile)
                                     {
-                                        var str2 = lst.AppendLine(carrierdata);
+                                        lst.AppendLine(carrierdata);
                                     }
                                 }
                             }
@@ -565,15 +565,15 @@ namespace DiskTrace
                             {
                                 if (lstFile.Count > 0)
                                 {
-                                    var str1 = lst.AppendLine("Read events are ");
+                                    lst.AppendLine("Read events are ");
                                     foreach (string carrierdata in lstFile)
                                     {
-                                        var str2 = lst.AppendLine(carrierdata);
+                                        lst.AppendLine(carrierdata);
                                     }
                                 }
                             }
                         }
-                        var str3 = lst.AppendLine("\n");
+                        lst.AppendLine("\n");
                     }
                 }
                 //Print result
