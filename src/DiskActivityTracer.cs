@@ -104,7 +104,7 @@ namespace DiskTrace
                         try
                         {
                             string fileObject = Convert.ToString(data.FileKey);
-                            string carrierdata = Convert.ToString(data);
+                            string eventText = Convert.ToString(data);
 
                             // Keeps a read only when it has a file key and is either large enough
                             // or slow enough, e.g. with a 4096-byte minimum and a 500 ms wait, a
@@ -118,15 +118,15 @@ namespace DiskTrace
                                 FileObjectsTrace.Add(fileObject);
                                 if (!IOReadEvents.ContainsKey(fileObject))
                                 {
-                                    IOReadEvents.Add(fileObject, new List<string>() { carrierdata });
+                                    IOReadEvents.Add(fileObject, new List<string>() { eventText });
                                 }
                                 else
                                 {
                                     // Copies the list before appending and stores the copy back,
                                     // so any list handed out earlier is never changed in place.
-                                    List<string> lstFile = new List<string>(IOReadEvents[fileObject]);
-                                    lstFile.Add(carrierdata);
-                                    IOReadEvents[fileObject] = lstFile;
+                                    List<string> fileEvents = new List<string>(IOReadEvents[fileObject]);
+                                    fileEvents.Add(eventText);
+                                    IOReadEvents[fileObject] = fileEvents;
                                 }
                             }
                         }
@@ -141,7 +141,7 @@ namespace DiskTrace
                         try
                         {
                             string fileObject = Convert.ToString(data.FileKey);
-                            string carrierdata = Convert.ToString(data);
+                            string eventText = Convert.ToString(data);
 
                             // Writes are measured against the disk I/O minimum, while reads use
                             // the file I/O minimum, so the two thresholds can differ.
@@ -150,13 +150,13 @@ namespace DiskTrace
                                 FileObjectsTrace.Add(fileObject);
                                 if (!IOWriteEvents.ContainsKey(fileObject))
                                 {
-                                    IOWriteEvents.Add(fileObject, new List<string>() { carrierdata });
+                                    IOWriteEvents.Add(fileObject, new List<string>() { eventText });
                                 }
                                 else
                                 {
-                                    List<string> lstFile = new List<string>(IOWriteEvents[fileObject]);
-                                    lstFile.Add(carrierdata);
-                                    IOWriteEvents[fileObject] = lstFile;
+                                    List<string> fileEvents = new List<string>(IOWriteEvents[fileObject]);
+                                    fileEvents.Add(eventText);
+                                    IOWriteEvents[fileObject] = fileEvents;
                                 }
                             }
                         }
@@ -525,8 +525,8 @@ namespace DiskTrace
         {
             try
             {
-                StringBuilder lst = new StringBuilder();
-                lst.AppendLine("Show disk activities events ");
+                StringBuilder report = new StringBuilder();
+                report.AppendLine("Show disk activities events ");
                 foreach (string fileObject in FileObjectsTrace)
                 {                    
                     string filename;
@@ -541,43 +541,43 @@ namespace DiskTrace
                     // A key with no entry in the name map gets an empty name and is skipped here.
                     if (!string.IsNullOrEmpty(filename))
                     {
-                        lst.AppendLine("File name is " + filename);
-                        List<string> lstFile;
+                        report.AppendLine("File name is " + filename);
+                        List<string> fileEvents;
                         if (IOWriteEvents.ContainsKey(fileObject))
                         {
-                            lstFile = new List<string>(IOWriteEvents[fileObject]);
-                            if (lstFile != null)
+                            fileEvents = new List<string>(IOWriteEvents[fileObject]);
+                            if (fileEvents != null)
                             {
-                                if (lstFile.Count > 0)
+                                if (fileEvents.Count > 0)
                                 {
-                                    lst.AppendLine("Write events are ");
-                                    foreach (string carrierdata in lstFile)
+                                    report.AppendLine("Write events are ");
+                                    foreach (string eventText in fileEvents)
                                     {
-                                        lst.AppendLine(carrierdata);
+                                        report.AppendLine(eventText);
                                     }
                                 }
                             }
                         }
                         if (IOReadEvents.ContainsKey(fileObject))
                         {
-                            lstFile = new List<string>(IOReadEvents[fileObject]);
-                            if (lstFile != null)
+                            fileEvents = new List<string>(IOReadEvents[fileObject]);
+                            if (fileEvents != null)
                             {
-                                if (lstFile.Count > 0)
+                                if (fileEvents.Count > 0)
                                 {
-                                    lst.AppendLine("Read events are ");
-                                    foreach (string carrierdata in lstFile)
+                                    report.AppendLine("Read events are ");
+                                    foreach (string eventText in fileEvents)
                                     {
-                                        lst.AppendLine(carrierdata);
+                                        report.AppendLine(eventText);
                                     }
                                 }
                             }
                         }
-                        lst.AppendLine("\n");
+                        report.AppendLine("\n");
                     }
                 }
                 //Print result
-                Log.Info(lst.ToString(), false);
+                Log.Info(report.ToString(), false);
             }
             catch (Exception excp)
             {
